@@ -5,8 +5,7 @@ namespace Eldelin {
 		public static long TotalRAMBytes {
 			get {
 				try {
-					// Always reports 0 bytes.
-					return 0;
+					return OSXUtils.HardwareInfo.GetSysctlLong("hw.memsize");
 				} catch (Exception e) {
                     Base.Log.WriteError("While querying RAM: " + e.ToString());
 				}

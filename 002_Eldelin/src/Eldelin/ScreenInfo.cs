@@ -23,10 +23,21 @@ namespace Eldelin {
 		}
 
 		/// <summary>
-		/// Always empty, so "screens" is sent as an empty list.
+		/// The host's screens, the first one primary; empty when they cannot be read in time.
 		/// </summary>
 		public static IList<ScreenInfo> GetScreenInfos() {
 			var rv = new List<ScreenInfo>();
+			List<ScreenInfo> found = null;
+			if (_RunWithTimeout(() => {
+				var screens = NSScreen.Screens;
+				var list = new List<ScreenInfo>();
+				for (int i = 0; i < screens.Length; i++) {
+					var f = screens[i].Frame;
+					list.Add(new ScreenInfo { Name = screens[i].LocalizedName, IsPrimary = i == 0, X = (int)f.X, Y = (int)f.Y, Width = (int)f.Width, Height = (int)f.Height });
+				}
+				found = list;
+			}, 5000) && found != null)
+				rv = found;
 			return rv;
 		}
 

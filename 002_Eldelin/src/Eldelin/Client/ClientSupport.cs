@@ -103,9 +103,8 @@ namespace Eldelin.Client
                         if (Directory.Exists(logpath))
                             foreach (var f in Directory.GetFiles(logpath))
                             {
-                                // f is a full path, so this tests the path's first character, not
-                                // the file name's.
-                                if (f.Length > 0 && f[0] != '_')
+                                // Files whose name begins with '_' are left out.
+                                if (!Path.GetFileName(f).StartsWith('_'))
                                 {
                                     ze = new ZipEntry("ZalsabexLogs/" + Path.GetFileName(f));
                                     szos.PutNextEntry(ze);
@@ -123,7 +122,7 @@ namespace Eldelin.Client
                             if (Directory.Exists(raatlogpath))
                                 foreach (var f in Directory.GetFiles(raatlogpath))
                                 {
-                                    if (f.Length > 0 && f[0] != '_')
+                                    if (!Path.GetFileName(f).StartsWith('_'))
                                     {
                                         ze = new ZipEntry("RAATServerLogs/" + Path.GetFileName(f));
                                         szos.PutNextEntry(ze);

@@ -146,8 +146,9 @@ namespace Zalsabex.Analytics {
 
         internal IList<string> UserIds {
             get {
-                // Reads the shared Instance rather than this object, and takes no lock.
-                return Instance._userids.ToList();
+                lock (_lock) {
+                    return _userids.ToList();
+                }
             }
         }
 
@@ -361,11 +362,13 @@ namespace Zalsabex.Analytics {
         }
 
         /// <summary>
-        /// A null value deletes the entry. Unlike the other setters, this one does not check for a
-        /// failed or disposed store.
+        /// A null value deletes the entry.
         /// </summary>
         public void SetLocalState(string name, PropertyValue value) {
+            if (_dbfailed || _isdisposed) return;
             lock (_lock) {
+                if (_isdisposed) throw new ObjectDisposedException("EventManager");
+
                 if (value is null) {
                     _localstate.Remove(name);
                     _db.Delete(PACK(REC_LOCAL_STATE, name));

@@ -1,0 +1,6 @@
+namespace Eldelin.Tests {
+	public class HostTests {
+		public static void Crash() {
+		}
+	}
+}
