@@ -13,7 +13,7 @@ namespace Base {
 		}
 
 		[StructLayout(LayoutKind.Sequential)]
-		private struct passwd {
+		private struct NativePasswd {
 			public IntPtr pw_name;
 			public IntPtr pw_passwd;
 			public uint pw_uid;
@@ -36,7 +36,7 @@ namespace Base {
 			var p = _getpwuid(uid);
 			if (p == IntPtr.Zero)
 				return null;
-			var pw = Marshal.PtrToStructure<passwd>(p);
+			var pw = Marshal.PtrToStructure<NativePasswd>(p);
 			return new Passwd {
 				pw_name = Marshal.PtrToStringUTF8(pw.pw_name),
 				pw_gecos = Marshal.PtrToStringUTF8(pw.pw_gecos),
