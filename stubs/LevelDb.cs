@@ -39,6 +39,7 @@ namespace LevelDb {
 		/// Opens the store at path, created when missing; a store that cannot be opened throws.
 		/// </summary>
 		public Database(string path) {
+			System.IO.Directory.CreateDirectory(path);
 			_db = RocksDb.Open(new DbOptions().SetCreateIfMissing(true), path);
 		}
 

@@ -44,8 +44,8 @@ namespace Cloud {
 			_http.Start();
 			_support.Start();
 			_push.Start();
-			Task.Run(async () => { while (true) _Http(await _http.GetContextAsync()); });
-			Task.Run(async () => { while (true) _Support(await _support.AcceptSocketAsync()); });
+			Task.Run(async () => { while (true) _Catch(_Http(await _http.GetContextAsync())); });
+			Task.Run(async () => { while (true) _Catch(_Support(await _support.AcceptSocketAsync())); });
 			Task.Run(async () => { while (true) _Push(await _push.AcceptSocketAsync()); });
 			Print($"cloud listening: http {_http.Prefixes.First()}, support {_support.LocalEndpoint}, push {_push.LocalEndpoint}, uploads {_uploads}");
 		}
@@ -56,7 +56,18 @@ namespace Cloud {
 			Console.WriteLine(line);
 		}
 
-		private async void _Http(HttpListenerContext ctx) {
+		/// <summary>
+		/// A client that goes away mid-request is printed, not fatal.
+		/// </summary>
+		private async void _Catch(Task t) {
+			try {
+				await t;
+			} catch (Exception e) {
+				Print("client error: " + e.Message);
+			}
+		}
+
+		private async Task _Http(HttpListenerContext ctx) {
 			var req = ctx.Request;
 			var path = req.Url.AbsolutePath;
 			if (req.IsWebSocketRequest) {
@@ -107,7 +118,7 @@ namespace Cloud {
 		/// A mootcp client first writes the first path segment and the 16 bytes of the GUID, then
 		/// waits for requests: what arrives before it falls quiet is that preamble.
 		/// </summary>
-		private async void _Support(Socket socket) {
+		private async Task _Support(Socket socket) {
 			var preamble = new MemoryStream();
 			var buf = new byte[256];
 			while (preamble.Length < 17 || socket.Poll(300000, SelectMode.SelectRead)) {
