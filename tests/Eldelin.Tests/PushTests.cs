@@ -166,10 +166,10 @@ namespace Eldelin.Tests {
 		}
 
 		[Fact]
-		public void WithoutServiceUrlsAnErrorIsLogged() {
+		public async System.Threading.Tasks.Task WithoutServiceUrlsAnErrorIsLogged() {
 			EldelinCommandLine.Args = new string[0];
 			DeviceMap.InitInstance("t", "offline", new JDictionary());
-			var status = new Proxy(null).SendDeviceMap(new JDictionary()).Result.Status;
+			var status = (await new Proxy(null).SendDeviceMap(new JDictionary())).Status;
 			Assert.Equal(Status.NetworkError, status);
 			var log = File.ReadAllText(Path.Combine(_root, "Logs", "EldelinTests_log.txt"));
 			Assert.Contains("ERROR [push] no -pushurl given", log);
@@ -177,7 +177,7 @@ namespace Eldelin.Tests {
 		}
 
 		[Fact]
-		public void ServiceStatusFollowsTheHttpOutcome() {
+		public async System.Threading.Tasks.Task ServiceStatusFollowsTheHttpOutcome() {
 			var http = new HttpListener();
 			var port = TestCloud.FreePort();
 			http.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -190,8 +190,8 @@ namespace Eldelin.Tests {
 				}
 			}) { IsBackground = true }.Start();
 			foreach (var (code, status) in new[] { (200, Status.Success), (503, Status.ServiceUnavailable), (400, Status.InvalidRequest), (500, Status.UnexpectedError) })
-				Assert.Equal(status, new Proxy($"http://127.0.0.1:{port}/{code}").SendDeviceMap(new JDictionary()).Result.Status);
-			Assert.Equal(Status.NetworkError, new Proxy($"http://127.0.0.1:{TestCloud.FreePort()}").SendDeviceMap(new JDictionary()).Result.Status);
+				Assert.Equal(status, (await new Proxy($"http://127.0.0.1:{port}/{code}").SendDeviceMap(new JDictionary())).Status);
+			Assert.Equal(Status.NetworkError, (await new Proxy($"http://127.0.0.1:{TestCloud.FreePort()}").SendDeviceMap(new JDictionary())).Status);
 		}
 	}
 }

@@ -7,9 +7,7 @@ namespace Base {
 	/// </summary>
 	public static class Unix {
 		public class Passwd {
-			public string pw_name;
 			public string pw_gecos;
-			public string pw_dir;
 		}
 
 		[StructLayout(LayoutKind.Sequential)]
@@ -37,11 +35,7 @@ namespace Base {
 			if (p == IntPtr.Zero)
 				return null;
 			var pw = Marshal.PtrToStructure<NativePasswd>(p);
-			return new Passwd {
-				pw_name = Marshal.PtrToStringUTF8(pw.pw_name),
-				pw_gecos = Marshal.PtrToStringUTF8(pw.pw_gecos),
-				pw_dir = Marshal.PtrToStringUTF8(pw.pw_dir),
-			};
+			return new Passwd { pw_gecos = Marshal.PtrToStringUTF8(pw.pw_gecos) };
 		}
 	}
 }
