@@ -77,13 +77,14 @@ namespace Cloud {
 			}
 			var body = new MemoryStream();
 			await req.InputStream.CopyToAsync(body);
+			var text = Encoding.UTF8.GetString(body.ToArray());
 			var status = 200;
 			if (path == "/devicemap") {
 				lock (DeviceMaps)
-					DeviceMaps.Add((JDictionary)JSON.JsonDecode(Encoding.UTF8.GetString(body.ToArray())));
-				Print("devicemap " + Encoding.UTF8.GetString(body.ToArray()));
+					DeviceMaps.Add((JDictionary)JSON.JsonDecode(text));
+				Print("devicemap " + text);
 			} else if (path == "/events") {
-				var j = (JDictionary)JSON.JsonDecode(Encoding.UTF8.GetString(body.ToArray()));
+				var j = (JDictionary)JSON.JsonDecode(text);
 				var events = ((JList)j["events"]).Cast<JDictionary>().ToList();
 				if (events.Any(e => !((string)e["type"]).Contains('.'))) {
 					status = 400;
