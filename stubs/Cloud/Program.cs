@@ -155,11 +155,7 @@ namespace Cloud {
 		}
 
 		private void _Send(List<MooConnection> clients, string what, string name, string json) {
-			var msg = new MooMessage { Name = name };
-			if (json != null) {
-				msg.ContentType = "application/json";
-				msg.Content.Set(json);
-			}
+			var msg = MooMessage.FromJson(name, json);
 			lock (clients) {
 				if (clients.Count == 0)
 					Print(what + ": no client connected");

@@ -61,12 +61,7 @@ namespace Eldelin {
 		protected void _Send(string name, string json) {
 			if (_moo == null)
 				return;
-			var msg = new MooMessage { Name = name };
-			if (json != null) {
-				msg.ContentType = "application/json";
-				msg.Content.Set(json);
-			}
-			_moo.SendRequest(msg);
+			_moo.SendRequest(MooMessage.FromJson(name, json));
 		}
 
 		private void ev_request(MooRequestContext cx, MooMessage msg) {

@@ -26,6 +26,20 @@ namespace Zalsabex.Moo
         public string Name { get; set; }
         public string ContentType { get; set; }
         public MooContent Content { get; } = new MooContent();
+
+        /// <summary>
+        /// A message carrying JSON text, or no content when json is null.
+        /// </summary>
+        public static MooMessage FromJson(string name, string json)
+        {
+            var msg = new MooMessage { Name = name };
+            if (json != null)
+            {
+                msg.ContentType = "application/json";
+                msg.Content.Set(json);
+            }
+            return msg;
+        }
     }
 
     /// <summary>
