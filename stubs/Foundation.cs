@@ -1,11 +1,19 @@
 // Stand-in for the macOS host's Foundation, AppKit, ObjCRuntime and CoreGraphics bindings, which
-// cannot be had here: only the members the library calls. Notifications are delivered in this
-// process, at once, on the posting thread; a Selector observer is called through the method
-// whose [Export] names that selector.
+// cannot be had here: only the members the library calls. Notifications are delivered at once,
+// on the posting thread; the distributed center's reach every process of this user on this
+// machine, on a thread of their own. A Selector observer is called through the method whose
+// [Export] names that selector. The host's system events come from this machine's signals:
+// SIGTSTP (Ctrl+Z) posts NSWorkspaceWillSleepNotification and the process then stops, SIGCONT
+// (fg) posts NSWorkspaceDidWakeNotification, SIGUSR1 posts NSSystemClockDidChangeNotification.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Threading;
 
 namespace ObjCRuntime {
 	public class Selector {
@@ -70,7 +78,7 @@ namespace Foundation {
 	}
 
 	public class NSDictionary : NSObject {
-		private readonly Dictionary<NSObject, NSObject> _items = new Dictionary<NSObject, NSObject>();
+		internal readonly Dictionary<NSObject, NSObject> _items = new Dictionary<NSObject, NSObject>();
 
 		public static NSDictionary FromObjectAndKey(NSObject obj, NSObject key) {
 			var d = new NSDictionary();
@@ -135,17 +143,58 @@ namespace Foundation {
 	}
 
 	/// <summary>
-	/// Delivers to the observers of this process.
+	/// Delivers to the observers of every process of this user on this machine, the posting one
+	/// included. Each observing process listens on one Unix-domain datagram socket, named by its
+	/// process id, in this user's folder under the temp folder. A post sends the name and the
+	/// userInfo's string entries, as one JSON array, to every socket there, and removes a socket
+	/// whose process has gone.
 	/// </summary>
 	public class NSDistributedNotificationCenter : NSNotificationCenter {
+		private static readonly string _folder = Path.Combine(Path.GetTempPath(), "NSDistributedNotificationCenter-" + Environment.UserName);
+		private readonly object _lock = new object();
+		private Socket _socket;
+
 		public static new NSNotificationCenter DefaultCenter { get; } = new NSDistributedNotificationCenter();
 
 		public void AddObserver(NSObject observer, ObjCRuntime.Selector aSelector, string notificationName, string notificationObject, NSNotificationSuspensionBehavior suspensionBehavior) {
 			_Add(observer, notificationName, aSelector);
+			lock (_lock) {
+				if (_socket != null)
+					return;
+				Directory.CreateDirectory(_folder);
+				var path = Path.Combine(_folder, Environment.ProcessId + ".sock");
+				File.Delete(path);
+				_socket = new Socket(AddressFamily.Unix, SocketType.Dgram, ProtocolType.Unspecified);
+				_socket.Bind(new UnixDomainSocketEndPoint(path));
+			}
+			new Thread(_Receive) { IsBackground = true }.Start();
+		}
+
+		private void _Receive() {
+			var buf = new byte[65536];
+			while (true) {
+				var parts = JsonSerializer.Deserialize<string[]>(buf.AsSpan(0, _socket.Receive(buf)));
+				var userinfo = new NSDictionary();
+				for (var i = 1; i + 1 < parts.Length; i += 2)
+					userinfo._items[new NSString(parts[i])] = new NSString(parts[i + 1]);
+				PostNotificationName(parts[0], null, userinfo);
+			}
 		}
 
 		public void PostNotificationName(string name, string anObject, NSDictionary userInfo, bool deliverImmediately) {
-			PostNotificationName(name, new NSString(anObject), userInfo);
+			var parts = new List<string> { name };
+			foreach (var (key, value) in userInfo?._items ?? new Dictionary<NSObject, NSObject>())
+				if (key is NSString && value is NSString)
+					parts.AddRange(new[] { key.ToString(), value.ToString() });
+			var datagram = JsonSerializer.SerializeToUtf8Bytes(parts);
+			using var sender = new Socket(AddressFamily.Unix, SocketType.Dgram, ProtocolType.Unspecified);
+			foreach (var path in Directory.CreateDirectory(_folder).GetFiles("*.sock")) {
+				try {
+					sender.SendTo(datagram, new UnixDomainSocketEndPoint(path.FullName));
+				} catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionRefused) {
+					path.Delete();
+				}
+			}
 		}
 	}
 }
@@ -159,9 +208,31 @@ namespace CoreGraphics {
 namespace AppKit {
 	using Foundation;
 
+	/// <summary>
+	/// Raises the host's sleep, wake and clock-change notifications from this machine's signals.
+	/// </summary>
 	public class NSWorkspace : NSObject {
 		public static NSWorkspace SharedWorkspace { get; } = new NSWorkspace();
 		public NSNotificationCenter NotificationCenter { get; } = new NSNotificationCenter();
+
+		// Linux numbers: SIGUSR1 is 10, SIGSTOP 19.
+		[System.Runtime.Versioning.SupportedOSPlatform("linux")]
+		private static readonly PosixSignalRegistration[] _signals = {
+			PosixSignalRegistration.Create(PosixSignal.SIGTSTP, c => {
+				// The runtime does not stop the process itself.
+				c.Cancel = true;
+				SharedWorkspace.NotificationCenter.PostNotificationName("NSWorkspaceWillSleepNotification", null);
+				kill(Environment.ProcessId, 19);
+			}),
+			PosixSignalRegistration.Create(PosixSignal.SIGCONT, c => SharedWorkspace.NotificationCenter.PostNotificationName("NSWorkspaceDidWakeNotification", null)),
+			PosixSignalRegistration.Create((PosixSignal)10, c => {
+				c.Cancel = true;
+				NSNotificationCenter.DefaultCenter.PostNotificationName("NSSystemClockDidChangeNotification", null);
+			}),
+		};
+
+		[DllImport("libc")]
+		private static extern int kill(int pid, int sig);
 	}
 
 	/// <summary>

@@ -22,7 +22,6 @@ namespace Cloud {
 	public class CloudServer {
 		public readonly List<string> Lines = new List<string>();
 		public readonly List<JDictionary> DeviceMaps = new List<JDictionary>();
-		public readonly List<JDictionary> Events = new List<JDictionary>();
 
 		private readonly HttpListener _http = new HttpListener();
 		private readonly TcpListener _support, _push;
@@ -90,8 +89,6 @@ namespace Cloud {
 					status = 400;
 					Print("events rejected " + j.ToOneLine());
 				} else {
-					lock (Events)
-						Events.AddRange(events);
 					Print("events " + j.ToOneLine());
 				}
 			} else if (path == "/upload") {

@@ -32,8 +32,8 @@ namespace Eldelin.Tests {
 		/// <summary>
 		/// The first printed line from index from on that starts with prefix; its index in index.
 		/// </summary>
-		public string WaitFor(string prefix, ref int from, int ms = 20000) {
-			for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < ms; Thread.Sleep(50)) {
+		public string WaitFor(string prefix, ref int from) {
+			for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 20000; Thread.Sleep(50)) {
 				lock (Server.Lines) {
 					for (var i = from; i < Server.Lines.Count; i++) {
 						if (Server.Lines[i].StartsWith(prefix)) {

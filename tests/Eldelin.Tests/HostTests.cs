@@ -14,7 +14,7 @@ using Zalsabex.Exceptions;
 namespace Eldelin.Tests {
 	public class HostTests {
 		[Fact]
-		public void IpcDeliversOnTheServersThreadUntilDisposed() {
+		public void IpcFromAnotherProcessArrivesOnTheServersThreadUntilDisposed() {
 			var loop = new EventLoop();
 			var got = new BlockingCollection<(string text, int thread)>();
 			var loopthread = 0;
@@ -29,14 +29,20 @@ namespace Eldelin.Tests {
 			new Thread(loop.Start) { IsBackground = true }.Start();
 			ready.Wait();
 
-			Assert.True(IPC.SendMessage("t.ipc", "hello"));
+			Send("t.ipc", "hello");
 			Assert.True(got.TryTake(out var r, 5000));
 			Assert.Equal(("hello", loopthread), r);
 			Assert.False(got.TryTake(out _, 300));
 
 			server.Dispose();
-			IPC.SendMessage("t.ipc", "after");
+			Send("t.ipc", "after");
 			Assert.False(got.TryTake(out _, 500));
+		}
+
+		static void Send(string ipc_id, string message) {
+			var p = Process.Start("dotnet", $"\"{typeof(HostTests).Assembly.Location}\" send {ipc_id} {message}");
+			p.WaitForExit();
+			Assert.Equal(0, p.ExitCode);
 		}
 
 		[Fact]

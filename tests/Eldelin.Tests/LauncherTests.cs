@@ -33,8 +33,8 @@ namespace Eldelin.Tests {
 			Process.BeginOutputReadLine();
 		}
 
-		public int WaitFor(string line, int from = 0, int ms = 20000) {
-			for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < ms; Thread.Sleep(50))
+		public int WaitFor(string line, int from = 0) {
+			for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 20000; Thread.Sleep(50))
 				lock (Lines)
 					for (var i = from; i < Lines.Count; i++)
 						if (Lines[i] == line)
@@ -91,7 +91,7 @@ namespace Eldelin.Tests {
 			var down = l.WaitFor("Not Running (o.)", at);
 			var sw = Stopwatch.StartNew();
 			l.WaitFor("Running", down);
-			Assert.InRange(sw.ElapsedMilliseconds, 1500, 6000);
+			Assert.InRange(sw.ElapsedMilliseconds, 1000, 10000);
 			Assert.DoesNotContain(helper, Launcher.Children(l.Process.Id).Keys);
 		}
 

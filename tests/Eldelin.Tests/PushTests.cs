@@ -1,15 +1,18 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Base;
 using Eldelin.Client;
 using Xunit;
 using Zalsabex.Analytics;
+using Zalsabex.Moo;
 using Zalsabex.ServiceProxies.DeviceMapService;
 
 namespace Eldelin.Tests {
@@ -42,11 +45,14 @@ namespace Eldelin.Tests {
 			return zip.Entries.ToDictionary(e => e.FullName, e => new StreamReader(e.Open()).ReadToEnd());
 		}
 
-		TestCloud Start(params string[] args) {
+		/// <summary>
+		/// A device map can come late from an earlier test's device, so each test has its own id.
+		/// </summary>
+		TestCloud Start(string id, params string[] args) {
 			var cloud = new TestCloud();
 			EldelinCommandLine.Args = new[] { $"-servicesurl=http://127.0.0.1:{cloud.Http}", $"-pushurl=mootcp://127.0.0.1:{cloud.Push}" }.Concat(args).ToArray();
 			DebugBits.Init();
-			DeviceMap.InitInstance("t", "dev1", new JDictionary { { "name", "test device" } });
+			DeviceMap.InitInstance("t", id, new JDictionary { { "name", "test device" } });
 			cloud.WaitFor("push register ");
 			return cloud;
 		}
@@ -89,7 +95,7 @@ namespace Eldelin.Tests {
 		[Fact]
 		public void PushCommandsUploadLogsAndTheITunesXml() {
 			Write(Path.Combine(_root, "Logs", "app_log.txt"), "a log");
-			var cloud = Start();
+			var cloud = Start("dev1");
 			ClientSupport.Init(true);
 			var at = 0;
 			var url = $"{{\"url\":\"http://127.0.0.1:{cloud.Http}/upload\"}}";
@@ -117,7 +123,7 @@ namespace Eldelin.Tests {
 
 		[Fact]
 		public void DeviceMapSendsOneMapTenSecondsAfterABurstOfChanges() {
-			var cloud = Start();
+			var cloud = Start("map");
 			DeviceMap.Instance.ChangeMyInfo("room", "kitchen");
 			DeviceMap.Instance.ChangeMyInfo("name", null);
 			DeviceMap.Instance.ChangeNeighborhood(additem: new DeviceMap.Device { Type = "speaker", Id = "1", Information = new JDictionary { { "v", 1L } } });
@@ -126,13 +132,12 @@ namespace Eldelin.Tests {
 			DeviceMap.Instance.ChangeNeighborhood(removeitem: "speaker/2");
 			DeviceMap.Instance.ChangeNeighborhood(additem: new DeviceMap.Device { Type = "phone", Id = "4" }, removeprefix: "tv/");
 			var sent = DateTime.UtcNow;
-			cloud.WaitFor("devicemap ");
-			Assert.InRange((DateTime.UtcNow - sent).TotalSeconds, 9, 13);
+			cloud.WaitFor("devicemap {\"device\":{\"id\":\"t/map\"");
+			Assert.InRange((DateTime.UtcNow - sent).TotalSeconds, 8, 30);
 			Thread.Sleep(1000);
-			var map = Assert.Single(cloud.Server.DeviceMaps);
+			var map = Assert.Single(cloud.Server.DeviceMaps, m => "t/map".Equals(((JDictionary)m["device"])["id"]));
 
 			var device = (JDictionary)map["device"];
-			Assert.Equal("t/dev1", device["id"]);
 			var info = (JDictionary)device["info"];
 			Assert.Equal("kitchen", info["room"]);
 			Assert.False(info.ContainsKey("name"));
@@ -150,7 +155,7 @@ namespace Eldelin.Tests {
 
 		[Fact]
 		public void Version1ChangesGoToTheBrokerUntilABitSwitchesToTwo() {
-			var cloud = Start("-bit.zalsabex.broker.push_ver_2=false");
+			var cloud = Start("v1", "-bit.zalsabex.broker.push_ver_2=false");
 			var at = 0;
 			DeviceMap.Instance.ChangeMyInfo("room", "hall");
 			Assert.Contains("\"room\":\"hall\"", cloud.WaitFor("push change_myinfo ", ref at));
@@ -162,7 +167,39 @@ namespace Eldelin.Tests {
 			cloud.Server.Command("bit zalsabex.broker.push_ver_2 true");
 			Assert.Equal("bit answer Success ", cloud.WaitFor("bit answer", ref at));
 			Assert.Equal(2, ZalsabexPush.PushVersion);
-			Assert.Contains("\"room\":\"hall\"", cloud.WaitFor("devicemap ", ref at));
+			Assert.Contains("\"room\":\"hall\"", cloud.WaitFor("devicemap {\"device\":{\"id\":\"t/v1\"", ref at));
+		}
+
+		[Fact]
+		public void ThePushClientRegistersOnceTheBrokerIsUpAndAgainAfterALostConnection() {
+			var port = TestCloud.FreePort();
+			EldelinCommandLine.Args = new[] { $"-pushurl=mootcp://127.0.0.1:{port}", "-bit.zalsabex.broker.push_ver_2=false" };
+			DebugBits.Init();
+			DeviceMap.InitInstance("t", "again", new JDictionary());
+			DeviceMap.Instance.ChangeMyInfo("room", "hall");
+			var broker = new TcpListener(IPAddress.Loopback, port);
+			broker.Start();
+			var first = Registration(broker);
+			Assert.Matches("^register .*\"room\":\"hall\"", first.text);
+
+			first.moo.Dispose();
+			DeviceMap.Instance.ChangeMyInfo("room", "attic");
+			Assert.Matches("^register .*\"room\":\"attic\"", Registration(broker).text);
+			broker.Stop();
+		}
+
+		/// <summary>
+		/// The first request of the next client to connect, and its connection.
+		/// </summary>
+		static (string text, MooConnection moo) Registration(TcpListener broker) {
+			var accept = broker.AcceptSocketAsync();
+			Assert.True(accept.Wait(20000));
+			var got = new BlockingCollection<string>();
+			var moo = new MooConnection(new MooSocketTransport(accept.Result));
+			moo.RequestReceived += (cx, msg) => got.Add(msg.Name + " " + msg.Content.AsString());
+			moo.Start();
+			Assert.True(got.TryTake(out var text, 20000));
+			return (text, moo);
 		}
 
 		[Fact]

@@ -6,13 +6,8 @@ namespace Base {
 	/// A named debug switch, set from the command line or by the push broker.
 	/// </summary>
 	public class Bit {
-		public string Name { get; }
 		public string Value { get; private set; }
 		public event Action<Bit> Changed;
-
-		internal Bit(string name) {
-			Name = name;
-		}
 
 		public void Set(string value) {
 			if (Value == value)
@@ -31,7 +26,7 @@ namespace Base {
 		public static readonly ConcurrentDictionary<string, string> MyInfo = new ConcurrentDictionary<string, string>();
 
 		public static Bit Get(string name) {
-			return _bits.GetOrAdd(name, n => new Bit(n));
+			return _bits.GetOrAdd(name, _ => new Bit());
 		}
 
 		public static void SetMyInfo(string key, string value) {

@@ -11,7 +11,6 @@ namespace Base {
 		private static readonly object _lock = new object();
 
 		public static void WriteError(string msg) { _Write("ERROR", msg); }
-		public static void WriteError(string format, params object[] args) { _Write("ERROR", string.Format(format, args)); }
 		public static void WriteWarning(string msg) { _Write("WARN", msg); }
 		public static void WriteWarning(string format, params object[] args) { _Write("WARN", string.Format(format, args)); }
 		public static void WriteInfo(string msg) { _Write("INFO", msg); }

@@ -11,7 +11,7 @@ namespace Eldelin {
 	/// <summary>
 	/// The push client: connects over Moo to -pushurl (mootcp://HOST:PORT), registers this device
 	/// with its info, and takes the broker's requests: "command" runs a push command, "bit" sets a
-	/// bit.
+	/// bit. A refused or lost connection is dropped and tried again every 5 seconds.
 	/// </summary>
 	public class ZalsabexPush {
 		public static ZalsabexPush Instance { get; private set; }
@@ -44,8 +44,13 @@ namespace Eldelin {
 				var tcp = new TcpClient(url.Host, url.Port);
 				var moo = new MooConnection(new MooSocketTransport(tcp.Client));
 				moo.RequestReceived += ev_request;
-				moo.Disconnected += reason => Log.WriteWarning("[push] disconnected: " + reason);
-				moo.Start();
+				moo.Disconnected += reason => {
+					lock (_lock) {
+						if (_moo == moo)
+							_moo = null;
+					}
+					_Retry(url, "disconnected: " + reason);
+				};
 				lock (_lock) {
 					_moo = moo;
 					// The registration carries the latest info, and the neighborhood follows it.
@@ -53,15 +58,31 @@ namespace Eldelin {
 					if (_neighborhood != null)
 						_Send("change_neighborhood", _neighborhood);
 				}
+				moo.Start();
 			} catch (Exception e) {
-				Log.WriteError($"[push] could not connect to {url}: {e.Message}");
+				_Retry(url, $"could not connect to {url}: {e.Message}");
 			}
 		}
 
+		private void _Retry(Uri url, string why) {
+			Log.WriteError($"[push] {why}; trying again in 5 s");
+			Task.Delay(TimeSpan.FromSeconds(5)).ContinueWith(_ => _Connect(url));
+		}
+
+		/// <summary>
+		/// Without a connection the change is only kept; a failed send closes the connection, whose
+		/// end connects again.
+		/// </summary>
 		protected void _Send(string name, string json) {
 			if (_moo == null)
 				return;
-			_moo.SendRequest(MooMessage.FromJson(name, json));
+			try {
+				_moo.SendRequest(MooMessage.FromJson(name, json));
+			} catch (Exception e) {
+				Log.WriteWarning($"[push] could not send {name}: {e.Message}");
+				_moo.Dispose();
+				_moo = null;
+			}
 		}
 
 		private void ev_request(MooRequestContext cx, MooMessage msg) {
