@@ -45,10 +45,8 @@ namespace Eldelin {
 				var moo = new MooConnection(new MooSocketTransport(tcp.Client));
 				moo.RequestReceived += ev_request;
 				moo.Disconnected += reason => {
-					lock (_lock) {
-						if (_moo == moo)
-							_moo = null;
-					}
+					lock (_lock)
+						_moo = null;
 					_Retry(url, "disconnected: " + reason);
 				};
 				lock (_lock) {
