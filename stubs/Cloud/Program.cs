@@ -121,8 +121,10 @@ namespace Cloud {
 			var buf = new byte[256];
 			while (preamble.Length < 17 || socket.Poll(300000, SelectMode.SelectRead)) {
 				var n = await socket.ReceiveAsync(buf);
-				if (n == 0)
+				if (n == 0) {
+					socket.Dispose();
 					return;
+				}
 				preamble.Write(buf, 0, n);
 			}
 			var bytes = preamble.ToArray();

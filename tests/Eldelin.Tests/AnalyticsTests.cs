@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Base;
@@ -93,6 +95,23 @@ namespace Eldelin.Tests {
 			Assert.All(dropped, p => Assert.Equal(1L, p["event_count:Int"]));
 			em.Flush();
 			NothingReceived();
+			em = Open();
+			em.Flush();
+			em.Flush();
+			NothingReceived();
+
+			var late = new TcpListener(IPAddress.Loopback, 0);
+			late.Start();
+			ServicesUrl(((IPEndPoint)late.LocalEndpoint).Port);
+			em.Report(Ev("t.late", 4));
+			em.Flush();
+			using (var c = late.AcceptTcpClient()) {
+				c.GetStream().ReadExactly(new byte[10]);
+				em.Dispose();
+				c.GetStream().Write("HTTP/1.1 200 OK\r\nContent-Length: 0\r\n\r\n"u8);
+				Thread.Sleep(1000);
+			}
+			Assert.True(Directory.Exists(Path.Combine(_dir, "orbit_v3.db")));
 		}
 
 		[Fact]
@@ -128,6 +147,9 @@ namespace Eldelin.Tests {
 			var body = Received();
 			Assert.Equal(new object[] { "other:1", "zalsabex:new" }, ((JList)body["user_ids"]).OrderBy(x => x));
 			Assert.Equal("{\"a:Int\":1}", ((JDictionary)body["super_properties"]).ToOneLine());
+			em.Dispose();
+			em.SetLocalState("late", 1);
+			Assert.True(Directory.Exists(Path.Combine(_dir, "orbit_v3.db")));
 		}
 
 		[Fact]

@@ -73,7 +73,7 @@ namespace Eldelin.Tests {
 			cloud.Server.Command("support t.echo");
 			Assert.Contains("invalid content type NULL", cloud.WaitFor("support answer", ref at));
 			cloud.Server.Command("support t.echo [1]");
-			Assert.Contains("could not get content from moo message", cloud.WaitFor("support answer", ref at));
+			Assert.Contains("could not parse content into a JSON object: [1]", cloud.WaitFor("support answer", ref at));
 			cloud.Server.Command("support exit");
 		}
 	}

@@ -23,7 +23,7 @@ namespace Eldelin
             }
             catch (Exception e)
             {
-                throw new Exception(string.Format("could not parse content into a JSON object: {0}", msg.Content.AsString()), e);
+                throw new Exception(string.Format("could not get content from moo message"), e);
             }
 
             try
@@ -34,7 +34,7 @@ namespace Eldelin
             }
             catch(Exception e)
             {
-                throw new Exception(string.Format("could not get content from moo message"), e);
+                throw new Exception(string.Format("could not parse content into a JSON object: {0}", jsonText), e);
             }
         }
 

@@ -30,6 +30,7 @@ namespace Eldelin
             // the 5000 ms token bounds only the WebSocket connect.
             Task.Run(async () =>
             {
+                TcpClient tcp = null;
                 try
                 {
                     if (u.Scheme == "ws" || u.Scheme == "wss")
@@ -46,7 +47,7 @@ namespace Eldelin
                         // For mootcp the path must hold two segments, "/first/second": the first
                         // is sent as UTF-8, then the second must decode as a GUID and is sent as
                         // 16 raw bytes.
-                        var tcp = new TcpClient(u.Host, u.Port);
+                        tcp = new TcpClient(u.Host, u.Port);
                         var path = u.AbsolutePath.Substring(1).Split('/');
 
                         byte[] buf;
@@ -57,6 +58,7 @@ namespace Eldelin
                         // A path with one segment makes path[1] throw, which lands in the catch
                         // below and disposes the same way as a bad GUID.
                         if (!UID.TryDecodeGUID(path[1], out uid)) {
+                            tcp.Dispose();
                             Dispose();
                             return;
                         }
@@ -74,6 +76,7 @@ namespace Eldelin
                 }
                 catch (Exception)
                 {
+                    tcp?.Dispose();
                     Dispose();
                 }
             });

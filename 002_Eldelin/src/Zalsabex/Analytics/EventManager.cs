@@ -184,12 +184,14 @@ namespace Zalsabex.Analytics {
                 _pending.Clear();
             }
 
-            // Events older than 30 days are dropped without a send, and the drop is itself
+            // Events older than 30 days are deleted without a send, and the drop is itself
             // reported as an event.
             var threshold = RealTime.UtcNow - TimeSpan.FromDays(30);
             var count = events.Count;
+            var old = events.Where(x => x.ev.Timestamp <= threshold).ToList();
             events = events.Where(x => x.ev.Timestamp > threshold).ToList();
             if (events.Count < count) {
+                Delete(old);
                 // some old events, report whoopsie
                 Instance.Report(new Event { Type = "app.events_dropped", Properties = { { "event_count", count - events.Count }, { "reason", "too_old" } } });
             }
@@ -205,10 +207,11 @@ namespace Zalsabex.Analytics {
                     // send reports for realsies
                     var r = await _eventsproxy.Push(chunk.Select(x => x.ev.ToJson()), Base.Utils.IsDevEnvironment ? "dev" : "stable");
 
-                    // network hiccups requeue everything to try again later
-                    if (r.Status == Status.NetworkError || r.Status == Status.NetworkTimeout || r.Status == Status.ServiceUnavailable) {
+                    // network hiccups and server errors requeue everything to try again later
+                    if (r.Status == Status.NetworkError || r.Status == Status.NetworkTimeout || r.Status == Status.ServiceUnavailable || r.Status == Status.UnexpectedError) {
                         lock (_lock) {
                             _pending.AddAll(chunk);
+                            OnEventsAdded();
                         }
                         continue;
                     }
@@ -234,6 +237,7 @@ namespace Zalsabex.Analytics {
 
         private void Delete(List<(Byte[] key, Event ev)> chunks) {
             lock (_lock) {
+                if (_dbfailed || _isdisposed) return;
                 using var d = new LevelDb.WriteBatch();
                 foreach (var chunk in chunks) {
                     var k = chunk.key;
