@@ -9,7 +9,7 @@ namespace Eldelin
 	{
 		public static App Instance;
 
-		private Base.ChildProcess[] _p = new Base.ChildProcess[2];
+		private Base.ChildProcess[] _children = new Base.ChildProcess[_PROCESSES];
 
 		private string[] _argv;
 
@@ -43,13 +43,13 @@ namespace Eldelin
 
 		private void Init()
 		{
-			(new Thread(goer)
+			(new Thread(RunChildren)
 			{
 				IsBackground = true
 			}).Start();
 		}
 
-		private void goer()
+		private void RunChildren()
 		{
 			// An update that is already present is handled before any child is started.
 			if (UpdateExists())
@@ -57,8 +57,8 @@ namespace Eldelin
 				ActionQuitForRelaunch();
 				return;
 			}
-			object o = new object();
-			bool[] ok = new bool[2];
+			object slotLock = new object();
+			bool[] ok = new bool[_PROCESSES];
 			InvokeOnMainThread(delegate
 			{
 				SetStatus("Initializing");
@@ -68,23 +68,23 @@ namespace Eldelin
 			// Running (o.)".
 			Action status = delegate
 			{
-				string b = "";
-				int num = 0;
-				bool flag = true;
-				while (num < ok.Length)
+				string marks = "";
+				int slot = 0;
+				bool allUp = true;
+				while (slot < ok.Length)
 				{
-					if (!ok[num])
+					if (!ok[slot])
 					{
-						flag = false;
-						b += ".";
+						allUp = false;
+						marks += ".";
 					}
 					else
 					{
-						b += "o";
+						marks += "o";
 					}
-					num++;
+					slot++;
 				}
-				if (flag && num != 0)
+				if (allUp && slot != 0)
 				{
 					InvokeOnMainThread(delegate
 					{
@@ -95,7 +95,7 @@ namespace Eldelin
 				{
 					InvokeOnMainThread(delegate
 					{
-						SetStatus($"Not Running ({b})");
+						SetStatus($"Not Running ({marks})");
 					});
 				}
 			};
@@ -104,27 +104,27 @@ namespace Eldelin
 			// cleared. A new update found here quits with the relaunch code.
 			Action<int> done = delegate(int i)
 			{
-				lock (o)
+				lock (slotLock)
 				{
 					ok[i] = false;
 					status();
-					if (_p[i] != null)
+					if (_children[i] != null)
 					{
 						try
 						{
-							_p[i].Kill();
+							_children[i].Kill();
 						}
 						catch
 						{
 						}
 						try
 						{
-							_p[i].Dispose();
+							_children[i].Dispose();
 						}
 						catch
 						{
 						}
-						_p[i] = null;
+						_children[i] = null;
 					}
 					if (UpdateExists())
 					{
@@ -135,26 +135,26 @@ namespace Eldelin
 				// Because done runs in each loop's finally, this also spaces out restarts, so a
 				// child that fails at once is retried every two seconds rather than in a tight
 				// loop.
-				Thread.Sleep(2000);
+				Thread.Sleep(TimeSpan.FromSeconds(RESTART_DELAY_SECONDS));
 			};
 			Action<int> good = delegate(int i)
 			{
-				lock (o)
+				lock (slotLock)
 				{
 					ok[i] = true;
 					status();
 				}
 			};
-			string text = FindRAATServer();
-			string text2 = FindZalleRoHelper();
-			if (text == null)
+			string raatServerPath = FindRAATServer();
+			string helperPath = FindZalleRoHelper();
+			if (raatServerPath == null)
 			{
 				InvokeOnMainThread(delegate
 				{
 					SetStatus("Corrupt Build (1)");
 				});
 			}
-			else if (text2 == null)
+			else if (helperPath == null)
 			{
 				InvokeOnMainThread(delegate
 				{
@@ -167,31 +167,31 @@ namespace Eldelin
 				{
 					while (true)
 					{
-						int num2 = 0;
+						int slot = 0;
 						try
 						{
-							// Slot 0 is this loop's fixed index into both ok and _p. The out
-							// argument stores the child handle in _p[0], so done and the quit
-							// actions can kill it. Both Started and Connected count as up.
-							RAATServer.ConnectOrStartAndWaitForExit(text, string.Join(" ", _argv).Trim(), delegate(RAATStartStatus s)
+							// Slot 0 is this loop's fixed index into both ok and _children. The
+							// out argument stores the child handle in _children[0], so done and
+							// the quit actions can kill it. Both Started and Connected count as up.
+							RAATServer.ConnectOrStartAndWaitForExit(raatServerPath, string.Join(" ", _argv).Trim(), delegate(RAATStartStatus s)
 							{
 								switch (s)
 								{
 								case RAATStartStatus.Started:
-									good(num2);
+									good(slot);
 									break;
 								case RAATStartStatus.Connected:
-									good(num2);
+									good(slot);
 									break;
 								}
-							}, out _p[num2]);
+							}, out _children[slot]);
 						}
 						catch
 						{
 						}
 						finally
 						{
-							done(num2);
+							done(slot);
 						}
 					}
 				});
@@ -199,38 +199,38 @@ namespace Eldelin
 				{
 					while (true)
 					{
-						// Slot 1 belongs to the helper, which keeps ok and _p lined up with the
-						// RAAT loop's slot 0.
-						int num = 1;
+						// Slot 1 belongs to the helper, which keeps ok and _children lined up
+						// with the RAAT loop's slot 0.
+						int slot = 1;
 						try
 						{
-							Base.ChildProcess childProcess = _p[num] = new Base.ChildProcess();
-							childProcess.StartInfo.FileName = text2;
-							string text3 = string.Join(" ", _argv).Trim();
+							Base.ChildProcess childProcess = _children[slot] = new Base.ChildProcess();
+							childProcess.StartInfo.FileName = helperPath;
+							string args = string.Join(" ", _argv).Trim();
 							if (!string.IsNullOrEmpty(Base.Utils.AppNameModifier))
 							{
 								// Substring(1) drops the modifier's first character before it is
 								// passed on as -app.
-								text3 = text3 + " -app=" + Base.Utils.AppNameModifier.Substring(1);
+								args = args + " -app=" + Base.Utils.AppNameModifier.Substring(1);
 							}
 							if (Debug.IsLogToConsole || Debug.IsColorConsole)
 							{
 								if (Debug.IsLogToConsole)
 								{
-									text3 += " -logtoconsole";
+									args += " -logtoconsole";
 								}
 								if (Debug.IsColorConsole)
 								{
-									text3 += " -colorconsole";
+									args += " -colorconsole";
 								}
 							}
-							childProcess.StartInfo.Arguments = text3;
+							childProcess.StartInfo.Arguments = args;
 							childProcess.StartInfo.UseShellExecute = false;
 							childProcess.StartInfo.CreateNoWindow = true;
 							childProcess.StartInfo.EnableProcessReaper = true;
-							Debug.WriteInfo("Starting " + text2);
+							Debug.WriteInfo("Starting " + helperPath);
 							childProcess.Start();
-							good(num);
+							good(slot);
 							childProcess.WaitForExit();
 						}
 						catch
@@ -238,7 +238,7 @@ namespace Eldelin
 						}
 						finally
 						{
-							done(num);
+							done(slot);
 						}
 					}
 				});
@@ -247,13 +247,13 @@ namespace Eldelin
 
 		public void ActionQuit()
 		{
-			for (int i = 0; i < _p.Length; i++)
+			for (int i = 0; i < _children.Length; i++)
 			{
-				if (_p[i] != null)
+				if (_children[i] != null)
 				{
 					try
 					{
-						_p[i].Kill();
+						_children[i].Kill();
 					}
 					catch
 					{
@@ -266,13 +266,13 @@ namespace Eldelin
 
 		private void ActionQuitForRelaunch()
 		{
-			for (int i = 0; i < _p.Length; i++)
+			for (int i = 0; i < _children.Length; i++)
 			{
-				if (_p[i] != null)
+				if (_children[i] != null)
 				{
 					try
 					{
-						_p[i].Kill();
+						_children[i].Kill();
 					}
 					catch
 					{
@@ -286,14 +286,14 @@ namespace Eldelin
 
 		private static void GetAppLock()
 		{
-			int num = 50;
-			string text = Path.Combine("/tmp", ".rnbgem" + Base.Unix.getuid() + "-" + Base.Utils.AppNameModifier);
+			int attempts = 50;
+			string lockPath = Path.Combine("/tmp", ".rnbgem" + Base.Unix.getuid() + "-" + Base.Utils.AppNameModifier);
 			// The pre-decrement makes 49 attempts, 100 ms apart, so about 4.9 seconds, before
 			// exiting with code 10. Exit code 9 means the lock file itself could not be created.
-			while (--num != 0)
+			while (--attempts != 0)
 			{
 				bool out_owner;
-				if (!Utils.GetLockFile(text, out out_owner))
+				if (!Utils.GetLockFile(lockPath, out out_owner))
 				{
 					Base.Log.WriteError("Could not create required lock file");
 					Base.Utils.Exit(9);
@@ -304,7 +304,7 @@ namespace Eldelin
 				}
 				Thread.Sleep(100);
 			}
-			if (num == 0)
+			if (attempts == 0)
 			{
 				Base.Log.WriteError("Failed to acquire exclusive lock");
 				Base.Utils.Exit(10);
@@ -315,7 +315,7 @@ namespace Eldelin
 		{
 			// Repeated identical statuses print only once. Callers post through
 			// InvokeOnMainThread, so this runs on the event-loop thread.
-			if (!(_oldstatus == msg))
+			if (_oldstatus != msg)
 			{
 				_oldstatus = msg;
 				Console.WriteLine(msg);
@@ -326,30 +326,30 @@ namespace Eldelin
 		{
 			// The packaged resource is checked first, then the development build tree. A null
 			// result is reported as "Corrupt Build".
-			string text = Base.Utils.PathForResource("RAATServer", false);
-			if (!File.Exists(text))
+			string path = Base.Utils.PathForResource("RAATServer", false);
+			if (!File.Exists(path))
 			{
-				text = Path.Combine(Base.Utils.ApplicationStartupPath, "../../../RAATServer/bin/debug/RAATServer");
+				path = Path.Combine(Base.Utils.ApplicationStartupPath, "../../../RAATServer/bin/debug/RAATServer");
 			}
-			if (!File.Exists(text))
+			if (!File.Exists(path))
 			{
-				text = null;
+				path = null;
 			}
-			return text;
+			return path;
 		}
 
 		private string FindZalleRoHelper()
 		{
-			string text = Base.Utils.PathForResource("ZalleRoHelper", false);
-			if (!File.Exists(text))
+			string path = Base.Utils.PathForResource("ZalleRoHelper", false);
+			if (!File.Exists(path))
 			{
-				text = Path.Combine(Base.Utils.ApplicationStartupPath, "../../../ZalleRoHelper/bin/debug/ZalleRoHelper");
+				path = Path.Combine(Base.Utils.ApplicationStartupPath, "../../../ZalleRoHelper/bin/debug/ZalleRoHelper");
 			}
-			if (!File.Exists(text))
+			if (!File.Exists(path))
 			{
-				text = null;
+				path = null;
 			}
-			return text;
+			return path;
 		}
 
 		private string GetExtraArgs()
