@@ -23,7 +23,7 @@ namespace Eldelin
             }
             catch (Exception e)
             {
-                throw new Exception(string.Format("could not get content from moo message"), e);
+                throw new Exception("could not get content from moo message", e);
             }
 
             try

@@ -17,13 +17,13 @@ namespace Eldelin {
 		}
 
 		public static SystemNotification Instance {
-			get { return Singleton.i; }
+			get { return Singleton.instance; }
 		}
 		/// <summary>
 		/// The nested holder delays creation until Instance is first read.
 		/// </summary>
 		class Singleton {
-			internal static readonly SystemNotification i = new SystemNotification();
+			internal static readonly SystemNotification instance = new SystemNotification();
 		}
 
 		public event Action DidWake;

@@ -44,7 +44,7 @@ namespace Zalsabex.Analytics {
             try {
                 _dbpath = Path.Combine(datadir, "orbit_v3.db");
                 try {
-                    _db = new LevelDb.Database(Path.Combine(datadir, "orbit_v3.db"));
+                    _db = new LevelDb.Database(_dbpath);
                     _db.Error += ev_db_error;
 
                     var nev = 0;
@@ -92,7 +92,7 @@ namespace Zalsabex.Analytics {
                         catch { }
                     }
                     Directory.Delete(_dbpath, true);
-                    _db = new LevelDb.Database(Path.Combine(datadir, "orbit_v3.db"));
+                    _db = new LevelDb.Database(_dbpath);
                     _db.Error += ev_db_error;
                 }
             } catch (Exception ex) {
@@ -240,8 +240,7 @@ namespace Zalsabex.Analytics {
                 if (_dbfailed || _isdisposed) return;
                 using var d = new LevelDb.WriteBatch();
                 foreach (var chunk in chunks) {
-                    var k = chunk.key;
-                    d.Delete(k);
+                    d.Delete(chunk.key);
                 }
                 _db.Write(d);
             }

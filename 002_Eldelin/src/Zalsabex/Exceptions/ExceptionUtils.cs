@@ -479,7 +479,7 @@ namespace Zalsabex.Exceptions
 
             if (monotype != null)
             {
-                var displayName = monotype.GetMethod("GetDisplayName", (System.Reflection.BindingFlags)(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
+                var displayName = monotype.GetMethod("GetDisplayName", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
                 if (displayName != null)
                     return displayName.Invoke(null, null).ToString();
             }
