@@ -19,7 +19,7 @@ namespace Eldelin.Tests {
 		public readonly List<string> Lines = new List<string>();
 
 		public static string Copy(params string[] leaveOut) {
-			var from = AppContext.BaseDirectory.Replace(Path.Combine("tests", "Eldelin.Tests"), Path.Combine("001_Eldelin", "src"));
+			var from = AppContext.BaseDirectory.Replace(Path.Combine("tests", "Eldelin.Tests"), "ZalleRo");
 			var dir = Path.Combine(Directory.CreateTempSubdirectory().FullName, "app");
 			Directory.CreateDirectory(dir);
 			foreach (var f in Directory.GetFiles(from).Where(f => !leaveOut.Contains(Path.GetFileName(f))))
